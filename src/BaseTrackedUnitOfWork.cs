@@ -34,7 +34,7 @@ namespace Sellerix.DAL.UnitOfWork.Core
         /// Copies the current value into the DTO through the setter only when EF marks the property
         /// modified; unmodified properties leave the DTO untouched.
         /// </summary>
-        private static void TryTrackModifiedProperty<T, TId, TPropertyType, TChangedDTO>
+        protected static void TryTrackModifiedProperty<T, TId, TPropertyType, TChangedDTO>
            (EntityEntry<T> dbEntityEntry,
            TChangedDTO changedDTO,
            TId id,
@@ -55,7 +55,7 @@ namespace Sellerix.DAL.UnitOfWork.Core
                 if (Log.ShouldLog(LogLevel.Info))
                 {
                     var original = propertyEntry.OriginalValue;
-                    Log.Warn("Tracked entry: {0}, id={1}, change property '{2}': new={3}, added={4}", nameof(T), id, propertyEntry.Metadata.Name, value, value.CompareTo(original));
+                    Log.Warn("Tracked entry: {0}, id={1}, change property '{2}': new={3}, added={4}", typeof(T).Name, id, propertyEntry.Metadata.Name, value, value.CompareTo(original));
                 }
             }
         }
@@ -103,7 +103,7 @@ namespace Sellerix.DAL.UnitOfWork.Core
             return changeProperties;
         }
 
-        private List<T> GetAddedEntities<T>(long userId) where T : class, IUserRelated
+        protected List<T> GetAddedEntities<T>(long userId) where T : class, IUserRelated
         {
             var added = ByUser<T>(userId, EntityState.Added);
 
@@ -114,7 +114,7 @@ namespace Sellerix.DAL.UnitOfWork.Core
         /// Returns true with the current value only for a modified property; otherwise returns
         /// false with value set to default.
         /// </summary>
-        private bool TryPropertyIfChanged<T, T1, TR>(T entity, Expression<Func<T1, TR>> property, out TR value)
+        protected bool TryPropertyIfChanged<T, T1, TR>(T entity, Expression<Func<T1, TR>> property, out TR value)
             where T : EntityEntry<T1>
             where T1 : class
         {

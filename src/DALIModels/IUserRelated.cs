@@ -1,0 +1,7 @@
+namespace Sellerix.DALIModels
+{
+    public interface IUserRelated
+    {
+        long UserId { get; }
+    }
+}
