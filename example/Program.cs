@@ -75,7 +75,7 @@ namespace Sellerix.Example
             UserModified = StoreUserRelatedEntities<Order, long>(_userId, null, EntityState.Modified, orders => orders.Select(o => o.Id));
             Changes = new List<OrderChange>();
             NoteChecks = new List<(long, bool, string)>();
-            foreach (var entry in _context.ChangeTracker.Entries<Order>().Where(e => e.State == EntityState.Modified && e.Entity.UserId == _userId))
+            foreach (var entry in StoreUserRelatedEntities<Order, Order>(_userId, null, EntityState.Modified).Select(o => _context.Entry(o)))
             {
                 var change = new OrderChange { Id = entry.Entity.Id };
                 TryTrackModifiedProperty(entry, change, change.Id, o => o.Note, (c, note) => c.Note = note);
