@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Sellerix.DAL.Repositories.Core.Helpers;
 using Sellerix.DAL.UnitOfWork.Core;
 using Sellerix.DALIModels;
@@ -72,10 +73,11 @@ namespace Sellerix.Example
         {
             Added = StoreChangedEntities<Order, Order>(null, EntityState.Added);
             UserAdded = GetAddedEntities<Order>(_userId);
-            UserModified = StoreUserRelatedEntities<Order, long>(_userId, null, EntityState.Modified, orders => orders.Select(o => o.Id));
+            var modified = StoreUserRelatedEntities<Order, EntityEntry<Order>>(_userId, null, EntityState.Modified, orders => orders.Select(o => _context.Entry(o)));
+            UserModified = modified.Select(e => e.Entity.Id).ToList();
             Changes = new List<OrderChange>();
             NoteChecks = new List<(long, bool, string)>();
-            foreach (var entry in StoreUserRelatedEntities<Order, Order>(_userId, null, EntityState.Modified).Select(o => _context.Entry(o)))
+            foreach (var entry in modified)
             {
                 var change = new OrderChange { Id = entry.Entity.Id };
                 TryTrackModifiedProperty(entry, change, change.Id, o => o.Note, (c, note) => c.Note = note);
