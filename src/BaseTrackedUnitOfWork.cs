@@ -55,7 +55,7 @@ namespace Sellerix.DAL.UnitOfWork.Core
                 if (Log.ShouldLog(LogLevel.Info))
                 {
                     var original = propertyEntry.OriginalValue;
-                    Log.Warn("Tracked entry: {0}, id={1}, change property '{2}': new={3}, added={4}", typeof(T).Name, id, propertyEntry.Metadata.Name, value, value.CompareTo(original));
+                    Log.Warn("Tracked entry: {0}, id={1}, change property '{2}': new={3}, added={4}", typeof(T).Name, id, propertyEntry.Metadata.Name, value, Comparer<TPropertyType>.Default.Compare(value, original));
                 }
             }
         }

@@ -108,6 +108,9 @@ namespace Sellerix.Tests
             Assert.Contains("Tracked entry: Order, id=1, change property 'Note': new=changed", error);
             Assert.DoesNotContain("id=3", error);
             Assert.Equal(new[] { "changed", null }, _unitOfWork.Changes.OrderBy(c => c.Id).Select(c => c.Note));
+
+            _unitOfWork.StoreChangedEntities<Order, Order>(null, EntityState.Unchanged).ForEach(o => o.Note = null);
+            Assert.Contains("id=3, change property 'Note': new=, added=-1", ErrorOutputOf(() => _unitOfWork.SaveChanges()));
         }
 
         [Fact]
