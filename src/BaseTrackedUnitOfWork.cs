@@ -67,21 +67,21 @@ namespace Sellerix.DAL.UnitOfWork.Core
         public List<TResult> StoreChangedEntities<TSource, TResult>(List<TResult> changedProp, EntityState state, Func<IEnumerable<TSource>, IEnumerable<TResult>> convertor = null)
             where TSource : class
         {
-            var manga = By<TSource>(state);
+            var entries = By<TSource>(state);
 
-            if (manga == null) return changedProp;
+            if (entries == null) return changedProp;
 
-            return StoreEntities(manga.Select(e => e.Entity), changedProp, convertor);
+            return StoreEntities(entries.Select(e => e.Entity), changedProp, convertor);
         }
 
         public List<TResult> StoreUserRelatedEntities<TSource, TResult>(long userId, List<TResult> changedProp, EntityState state, Func<IEnumerable<TSource>, IEnumerable<TResult>> convertor = null)
         where TSource : class, IUserRelated
         {
-            var manga = ByUser<TSource>(userId, state);
+            var entries = ByUser<TSource>(userId, state);
 
-            if (manga == null) return changedProp;
+            if (entries == null) return changedProp;
 
-            return StoreEntities(manga.Select(e => e.Entity), changedProp, convertor);
+            return StoreEntities(entries.Select(e => e.Entity), changedProp, convertor);
         }
 
         public List<TResult> StoreEntities<TSource, TResult>(IEnumerable<TSource> addedEntities, List<TResult> changeProperties, Func<IEnumerable<TSource>, IEnumerable<TResult>> convertor = null) where TSource : class
