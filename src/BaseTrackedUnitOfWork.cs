@@ -94,7 +94,7 @@ namespace Sellerix.DAL.UnitOfWork.Core
             // otherwise items are appended in place and the same instance is returned.
             if (changeProperties == null)
             {
-                changeProperties = new List<TResult>(converted.ToList());
+                changeProperties = new List<TResult>(converted);
                 return changeProperties;
             }
 
